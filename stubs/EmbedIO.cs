@@ -25,12 +25,10 @@ namespace EmbedIO {
     }
 
     public static class HttpContextExtensions {
-        // Writes before it returns, as Program does not await it.
         public static Task SendStringAsync(this HttpListenerContext ctx, string content, string contentType, Encoding encoding) {
             ctx.Response.ContentType = contentType;
             var body = encoding.GetBytes(content);
-            ctx.Response.OutputStream.Write(body, 0, body.Length);
-            return Task.CompletedTask;
+            return ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
         }
     }
 

@@ -9,10 +9,12 @@ namespace OpenCvSharp {
     public enum VideoCaptureAPIs { DSHOW = 700 }
     public enum VideoCaptureProperties { Settings = 37 }
 
-    public class Mat {
+    public class Mat : IDisposable {
         internal Bitmap Frame;
 
         public bool Empty() => Frame == null;
+
+        public void Dispose() => Frame?.Dispose();
 
         public bool SaveImage(string fileName) {
             try { Frame.Save(fileName, ImageFormat.Jpeg); } catch (Exception) { return false; }

@@ -11,7 +11,7 @@ namespace WebcamCapture {
     /// </summary>
     public class Program: WebApiController {
 
-        static bool exiting = false;
+        static volatile bool exiting = false;
         static VideoCapture capture;
 
         static WebServer CreateWebServer(string url) {
@@ -63,18 +63,21 @@ namespace WebcamCapture {
                 return;
             }
             var frame = new Mat();
-            capture.Read(frame); // dummy read asks camera to refresh buffer
-            capture.Read(frame); // asks for a fresh image
+            lock (capture) {
+                capture.Read(frame); // dummy read asks camera to refresh buffer
+                capture.Read(frame); // asks for a fresh image
+            }
             if (frame.Empty()) {
                 Console.WriteLine("N/A - no image");
             } else {
                 if ( frame.SaveImage(filename) ) {
                     Console.WriteLine("OK - " + filename);
-                    HttpContext.SendStringAsync(filename, "text/html", System.Text.Encoding.UTF8);
+                    HttpContext.SendStringAsync(filename, "text/html", System.Text.Encoding.UTF8).Wait();
                 } else {
                     Console.WriteLine("ERROR - file didn't save - " + filename);
                 }
             }
+            frame.Dispose();
         }
 
         [Route(HttpVerbs.Get, "/settings")]
